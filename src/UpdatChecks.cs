@@ -17,7 +17,7 @@ namespace VelbeTia
 		private static string DALRATOR_OLD_UNINSTALLER = "Uninstaller";
         private static string DALRATOR_32BIT_REGKEY = @"SOFTWARE\Gardezo\DalraTor";
         private static string DALRATOR_64BIT_REGKEY = @"SOFTWARE\Wow6432Node\Gardezo\DalraTor";
-		private static string DALRATOR_VERSION_FILE = @"website\DesktopApp\ServerSide\UpdateVersion.xml";
+		private static string DALRATOR_VERSION_FILE = @"Website\DesktopApp\ServerSide\UpdateVersion.xml";
 
 		private XmlDocument m_xmlInstalledVersion;
 

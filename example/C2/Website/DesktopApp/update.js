@@ -1,0 +1,1 @@
+// Sample code update of the course's desktop pages
