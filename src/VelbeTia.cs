@@ -27,7 +27,7 @@ namespace VelbeTia
 
         public static string TF_UPDATES_CONFIG_LOCATION = TF_INSTALL_LOCATION + @"\Updates\config.dat";
         public static string TF_VERSION_FILE_LOCATION = @"Website\DesktopApp\ServerSide\";
-        public static string TF_VERSION_FILE_NAME = "updateversion.xml";
+        public static string TF_VERSION_FILE_NAME = "UpdateVersion.xml";
         public static string WIN_TEMP_LOCATION = Path.GetTempPath();
         /// <summary>
         /// The temp tree mirrors the installation layout, so the whole folder is copied onto
@@ -41,7 +41,7 @@ namespace VelbeTia
         public static string WIN_TEMP_BACKUP_OVERWRITE = WIN_TEMP_LOCATION + @"DalraTorOverwrite\";
         private static string g_strLogFile = @".\Update.log";
         private static string MSG_UPDATE_SUCCESSFULL = "DalraTor MBA Prep Courseware updated successfully...";
-        private static string TF_QUESTIONS_FILE_LOCATION = @"website\Content\misc\";
+        private static string TF_QUESTIONS_FILE_LOCATION = @"Website\Content\misc\";
         private static string TF_QUESTIONS_FILE_NAME = "questions.xml";
         /// <summary>
         /// Free space must be at least six times the summed archive lengths. For example, archives
@@ -363,7 +363,7 @@ namespace VelbeTia
             {
                 if (!Directory.Exists(Path.GetDirectoryName(WIN_TEMP_EXTRACT_LOCATION + TF_VERSION_FILE_LOCATION)))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(WIN_TEMP_CONTENT_EXTRACT_LOCATION + TF_QUESTIONS_FILE_LOCATION));
+                    Directory.CreateDirectory(Path.GetDirectoryName(WIN_TEMP_EXTRACT_LOCATION + TF_QUESTIONS_FILE_LOCATION));
                 }
 
                 XmlDocument xmlUpdateDoc = new XmlDocument();

@@ -114,10 +114,12 @@ namespace VelbeTia
 					Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Gardezo\DalraTor");
 					break;
 				case "err5":
-					StartNamed("DalraTor");
+					Process.Start(m_strInstall + "DalraTor.exe");
 					break;
 				case "err7":
-					StartNamed("PriteRex");
+					// A process named PriteRex: a copy of sleep
+					Run("cp", "/bin/sleep PriteRex", m_strPatch);
+					m_lstProcesses.Add(Process.Start(m_strPatch + "PriteRex", "60"));
 					break;
 				case "err8":
 					SetConfig("min_req_ver", "1.3.0.0");
@@ -127,6 +129,62 @@ namespace VelbeTia
 			Assert.AreEqual("DalraTor Updater: Failed: " + Message(strID), m_lstMessages[m_lstMessages.Count - 1]);
 			Assert.AreEqual(strID == "err0" ? 2 : 1, m_lstMessages.Count);
 			Assert.IsTrue(m_oForm.IsDisposed);
+		}
+
+		///////////////////////////////////////////////////////////////////////////////////
+		///	INSTALL
+		///////////////////////////////////////////////////////////////////////////////////
+		[TestCase("yes")]
+		[TestCase("no")]
+		public void UpdateInstallsThePatch(string strHasCode)
+		{
+			SetConfig("has_code", strHasCode);
+			Open(false, false);
+			((Button)Find("m_btnUpdate")).PerformClick();
+			PumpUntil(delegate { return Find("m_btnCancel").Text == "Close"; });
+
+			bool bCode = (strHasCode == "yes");
+			Assert.AreEqual(bCode, File.Exists(m_strInstall + "Website/DesktopApp/update.js"));
+			Assert.AreEqual(bCode, File.Exists(m_strInstall + "ReleaseNotes.txt"));
+			XmlDocument xmlDoc = new XmlDocument();
+			xmlDoc.Load(m_strInstall + "Website/Content/misc/questions.xml");
+			Assert.AreEqual("312", Ids(xmlDoc.SelectNodes("/questions/question")));
+			xmlDoc.Load(m_strInstall + "Website/DesktopApp/ServerSide/UpdateVersion.xml");
+			Assert.AreEqual(bCode ? "1.2.14.15" : "1.2.0.14", xmlDoc.SelectSingleNode("/versiondetails/currentversion").InnerText);
+			Assert.AreEqual("1.2.14.15.3", Ids(xmlDoc.SelectNodes("/versiondetails/patches/patch")));
+			Assert.AreEqual(1, Directory.GetFiles(m_strInstall + "Website/DesktopApp/ServerSide").Length);
+			Assert.IsFalse(Directory.Exists(m_strInstall + "Website/Website"));
+			Assert.IsFalse(Directory.Exists(VelbeTia.WIN_TEMP_EXTRACT_LOCATION));
+			Assert.AreEqual(m_strSuccess, Find("m_lblMessage").Text);
+			CollectionAssert.IsEmpty(m_lstMessages);
+		}
+
+		[Test]
+		public void FinishRelaunchesDalraTorAfterTheUpdate()
+		{
+			Open(true, false);
+			((Button)Find("m_btnUpdate")).PerformClick();
+			PumpUntil(delegate { return Find("m_btnCancel").Text == "Finish"; });
+			XmlDocument xmlConfig = new XmlDocument();
+			xmlConfig.Load(m_strInstall + "Updates/config.dat");
+			Assert.AreEqual("true", xmlConfig.SelectSingleNode("/configuration/updated").InnerText);
+
+			((Button)Find("m_btnCancel")).PerformClick();
+			PumpUntil(delegate { return Process.GetProcessesByName("DalraTor").Length > 0; });
+			Process[] prc = Process.GetProcessesByName("DalraTor");
+			Assert.AreEqual(1, prc.Length);
+			StringAssert.EndsWith(m_strInstall + "DalraTor.exe\0true\0", File.ReadAllText("/proc/" + prc[0].Id + "/cmdline"));
+			Assert.IsTrue(m_oForm.IsDisposed);
+		}
+
+		[Test]
+		public void CancelBeforeTheUpdateOnlyCloses()
+		{
+			Open(false, false);
+			((Button)Find("m_btnCancel")).PerformClick();
+			Assert.IsTrue(m_oForm.IsDisposed);
+			Assert.AreEqual(0, Process.GetProcessesByName("DalraTor").Length);
+			Assert.IsFalse(File.Exists(m_strInstall + "ReleaseNotes.txt"));
 		}
 
 		///////////////////////////////////////////////////////////////////////////////////
@@ -167,6 +225,15 @@ namespace VelbeTia
 			}
 		}
 
+		// The id attributes of the nodes, joined
+		private static string Ids(XmlNodeList oNodes)
+		{
+			string strIds = "";
+			foreach (XmlNode oNode in oNodes)
+				strIds += oNode.Attributes["id"].Value;
+			return strIds;
+		}
+
 		private Control Find(string strName)
 		{
 			return m_oForm.Controls[strName];
@@ -190,13 +257,6 @@ namespace VelbeTia
 			xmlMessages.Load(m_strRoot + "src/UpdateErrMsg.xml");
 			XmlNode oNode = xmlMessages.SelectSingleNode("/errors/*[@ID='" + strID + "']");
 			return oNode == null ? "Unknown Error..." : oNode.InnerText;
-		}
-
-		// Starts a process that goes by strName: a copy of sleep
-		private void StartNamed(string strName)
-		{
-			Run("cp", "/bin/sleep " + m_strPatch + strName, m_strPatch);
-			m_lstProcesses.Add(Process.Start(m_strPatch + strName, "60"));
 		}
 
 		private static void SetStatic(string strClass, string strField, object oValue)
