@@ -55,7 +55,7 @@ namespace VelbeTia
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 
-			VelbeTia velbetia = new VelbeTia(true);
+			VelbeTia velbetia = new VelbeTia(m_bLaunchUpdateAutomatically);
 			Application.Run(velbetia);
 		}
 

@@ -58,6 +58,7 @@ namespace VelbeTia
         private UInt64 m_uTotalBytes = 0;
         private Thread m_thrdInstallFiles;
         private bool m_bWIP = false;
+        private bool m_bLaunchUpdateAutomatically = false;
         private UpdatChecks m_Checker;
         private XmlDocument m_xmlConfig;
         /// <summary>
@@ -79,6 +80,7 @@ namespace VelbeTia
         public VelbeTia(bool bLaunchUpdateAutomatically )
         {
             m_bWIP = false;
+            m_bLaunchUpdateAutomatically = bLaunchUpdateAutomatically;
             InitializeComponent();
             m_Checker = new UpdatChecks();
         }
@@ -144,6 +146,12 @@ namespace VelbeTia
                 m_lblMessage.Height  = 50;
                 m_lblMessage.Top = 20;
                 m_btnCancel.Visible = false;
+            }
+
+            // The checks have passed, so an automatic update starts as a click on Update would
+            if (m_bLaunchUpdateAutomatically)
+            {
+                onUpdateClicked(this, EventArgs.Empty);
             }
         }
 

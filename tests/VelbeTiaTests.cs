@@ -187,6 +187,15 @@ namespace VelbeTia
 			Assert.IsFalse(File.Exists(m_strInstall + "ReleaseNotes.txt"));
 		}
 
+		[Test]
+		public void UpdatesWithoutAClickWhenAskedTo()
+		{
+			Open(false, true);
+			PumpUntil(delegate { return Find("m_btnCancel").Text == "Close"; });
+			Assert.AreEqual(m_strSuccess, Find("m_lblMessage").Text);
+			Assert.IsTrue(File.Exists(m_strInstall + "ReleaseNotes.txt"));
+		}
+
 		///////////////////////////////////////////////////////////////////////////////////
 		///	HELPERS
 		///////////////////////////////////////////////////////////////////////////////////
