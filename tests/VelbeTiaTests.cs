@@ -210,7 +210,7 @@ namespace VelbeTia
 			m_oForm.Show();
 		}
 
-		// Pumps the form's messages until bDone holds, for a minute at most
+		// Pumps the form's messages until fnDone holds, for a minute at most
 		private void PumpUntil(Func<bool> fnDone)
 		{
 			DateTime dtEnd = DateTime.Now.AddMinutes(1);
