@@ -135,9 +135,8 @@ namespace VelbeTia
 				if ( (verCurrent.Major == 1) && (verCurrent.Build == 0) )
 				{
 					string[] tokens = strVersion.Split('.');
-					// A Version with Build set has at least three parts, so tokens[3] throws when
-					// the text has exactly three parts; array elements from Split are never null.
-					if ( (tokens[2] != null) && (tokens[3] != null) )
+					// A Version with Build set has three or four parts; only four can be swapped.
+					if ( tokens.Length > 3 )
 					{
 						// We need to swap the revision and build
 						string temptoken = tokens[2];

@@ -212,8 +212,8 @@ namespace VelbeTia
 
         private void OnFormClosing(object sender, FormClosingEventArgs e)
         {
-            // Closing is blocked from the Backup state until the Exit state, while files are being
-            // written.
+            // Closing is blocked from the Backup state until the Exit state or a failed extraction,
+            // while files are being written.
             e.Cancel = m_bWIP;
         }
         #endregion
@@ -222,9 +222,10 @@ namespace VelbeTia
 
         /// <summary>
         /// The code and exe archives are unpacked only for a code update. The content archive is
-        /// unpacked whenever it is present. A failure returns before the remaining archives.
+        /// unpacked whenever it is present. A failure ends the work in progress, closes the form
+        /// and returns false before the remaining archives, so nothing is installed.
         /// </summary>
-        public void ExtractFiles()
+        public bool ExtractFiles()
         {
             int nError = 0;
 
@@ -235,8 +236,9 @@ namespace VelbeTia
                 {
                     ErrorHandler.ShowErrorMessage("Failed To Install Patch");
                     MessageBox.Show("Failed To Install Patch1 " + nError);
+                    m_bWIP = false;
                     Close();
-                    return;
+                    return false;
                 }
 
                 nError = ExtractFromZip(TF_EXE_ZIP_FILE, WIN_TEMP_EXTRACT_LOCATION, string.Empty);
@@ -244,8 +246,9 @@ namespace VelbeTia
                 {
                     ErrorHandler.ShowErrorMessage("Failed To Install Patch");
                     MessageBox.Show("Failed To Install Patch2 " + nError);
+                    m_bWIP = false;
                     Close();
-                    return;
+                    return false;
                 }
             }
 
@@ -255,10 +258,13 @@ namespace VelbeTia
                 if (nError != 0)
                 {
                     ErrorHandler.ShowErrorMessage("Failed To Install Patch");
+                    m_bWIP = false;
                     Close();
-                    return;
+                    return false;
                 }
             }
+
+            return true;
         }
         #endregion
 
@@ -268,7 +274,7 @@ namespace VelbeTia
         /// Each step has its own catch, so one failing step does not stop the later ones. The order
         /// matters: questions are merged after extraction because they need the extracted file.
         /// Version and question edits happen before the copy so that the edited files reach the
-        /// installation.
+        /// installation. Only a failed extraction ends the install.
         /// </summary>
         public void InstallFilesThread()
         {
@@ -291,7 +297,10 @@ namespace VelbeTia
             ShowInstallProgress((int)InstalltionState.Extract);
             try
             {
-                ExtractFiles();
+                if (!ExtractFiles())
+                {
+                    return;
+                }
             }
             catch (Exception )
             {
@@ -349,9 +358,8 @@ namespace VelbeTia
             }
             catch (Exception )
             {
-                // Returning here skips the Exit state, so m_bWIP stays true and the form keeps
-                // refusing to close.
-                return;
+                // A temp folder that can't be deleted leaves the copied update in place, so the
+                // Exit state still follows and the form can close.
             }
 
             // Change the GUI to indicate that the Copy has done
@@ -471,7 +479,7 @@ namespace VelbeTia
 
             string[] BuildArray = strCurBuildVersion.Split('.');
 
-            if ((buildVersion.Major == 1) && (buildVersion.Build == 0) && (BuildArray[2] != null) && (BuildArray[3] != null))
+            if ((buildVersion.Major == 1) && (buildVersion.Build == 0) && (BuildArray.Length > 3))
             {
                 BuildArray[2] = BuildArray[3]; // Shift the right to left
             }
@@ -809,7 +817,7 @@ namespace VelbeTia
                         {
                             if (recursive)
                             {
-                                Directory.Move(dirs[j], strDestDir);
+                                Directory.Move(dirs[j], Path.Combine(strDestDir, Path.GetFileName(dirs[j])));
                             }
                         }
                     }
@@ -860,10 +868,11 @@ namespace VelbeTia
         private bool IsSpaceAvailable()
         {
             FileInfo fileInfo = new FileInfo(TF_CONTENT_ZIP_FILE);
-            // The archive must exist in the current working directory, or Length throws.
-            FileInfo fileInfoCode = new FileInfo(TF_CONTENT_ZIP_FILE);
+            // The content archive must exist in the current working directory, or Length throws.
+            // A content-only patch may come without the code archive.
+            FileInfo fileInfoCode = new FileInfo(TF_CODE_ZIP_FILE);
 
-            UInt64 uSumFileLength = (UInt64)(fileInfo.Length + fileInfoCode.Length);
+            UInt64 uSumFileLength = (UInt64)(fileInfo.Length + (fileInfoCode.Exists ? fileInfoCode.Length : 0));
             UInt64 uFreeSpace = GetFreeDiskSpace(TF_INSTALL_LOCATION);
 
             if (uFreeSpace < (uSumFileLength * SPACE_REQ_MULTIPLIER))

@@ -107,7 +107,8 @@ namespace VelbeTia
 					File.Delete("UpdateErrMsg.xml");
 					break;
 				case "err3":
-					using (FileStream oStream = File.Create("C1.cab"))
+					// The code archive counts as well as the content archive
+					using (FileStream oStream = File.Create("C2.cab"))
 						oStream.SetLength(8L << 40);
 					break;
 				case "err4":
@@ -157,6 +158,58 @@ namespace VelbeTia
 			Assert.IsFalse(Directory.Exists(VelbeTia.WIN_TEMP_EXTRACT_LOCATION));
 			Assert.AreEqual(m_strSuccess, Find("m_lblMessage").Text);
 			CollectionAssert.IsEmpty(m_lstMessages);
+		}
+
+		[Test]
+		public void UpdatesAThreePartInstalledVersion()
+		{
+			string strVersionFile = m_strInstall + "Website/DesktopApp/ServerSide/UpdateVersion.xml";
+			File.WriteAllText(strVersionFile, File.ReadAllText(strVersionFile).Replace("1.2.0.14", "1.2.0"));
+			SetConfig("min_req_ver", "1.2.0");
+			Open(false, false);
+			Assert.AreEqual("Update Version: 1.2.0.15", Find("m_lblNewVersion").Text);
+			((Button)Find("m_btnUpdate")).PerformClick();
+			PumpUntil(delegate { return Find("m_btnCancel").Text == "Close"; });
+			XmlDocument xmlDoc = new XmlDocument();
+			xmlDoc.Load(strVersionFile);
+			Assert.AreEqual("1.2.0.15", xmlDoc.SelectSingleNode("/versiondetails/currentversion").InnerText);
+			CollectionAssert.IsEmpty(m_lstMessages);
+		}
+
+		[Test]
+		public void UpdateStopsAndClosesWhenAnArchiveFailsToUnpack()
+		{
+			File.WriteAllText("C1.cab", "not a cabinet");
+			Open(false, false);
+			((Button)Find("m_btnUpdate")).PerformClick();
+			PumpUntil(delegate { return m_oForm.IsDisposed; });
+			Assert.IsTrue(m_oForm.IsDisposed);
+			CollectionAssert.AreEqual(new string[] { "DalraTor Updater: Failed: Failed To Install Patch" }, m_lstMessages);
+			Assert.IsFalse(File.Exists(m_strInstall + "ReleaseNotes.txt"));
+			StringAssert.Contains("1.2.0.14", File.ReadAllText(m_strInstall + "Website/DesktopApp/ServerSide/UpdateVersion.xml"));
+		}
+
+		[Test]
+		public void CloseFollowsTheUpdateWhenTheTempFolderCannotBeDeleted()
+		{
+			// An immutable file stands for a locked one
+			string strLocked = Path.GetTempPath() + "DalraTorPatch/Locked.txt";
+			Directory.CreateDirectory(Path.GetDirectoryName(strLocked));
+			File.WriteAllText(strLocked, "");
+			Run("chattr", "+i " + strLocked, m_strPatch);
+			try
+			{
+				Open(false, false);
+				((Button)Find("m_btnUpdate")).PerformClick();
+				PumpUntil(delegate { return Find("m_btnCancel").Text == "Close"; });
+				Assert.AreEqual(m_strSuccess, Find("m_lblMessage").Text);
+				((Button)Find("m_btnCancel")).PerformClick();
+				Assert.IsTrue(m_oForm.IsDisposed);
+			}
+			finally
+			{
+				Run("chattr", "-i " + strLocked, m_strPatch);
+			}
 		}
 
 		[Test]
