@@ -21,6 +21,7 @@ namespace VelbeTia
 		private static string m_strTemp = Path.GetTempPath() + "VelbeTiaTests/";
 		private static string m_strInstall = m_strTemp + "DalraTor/";
 		private static string m_strPatch = m_strTemp + "Patch/";
+		private static string m_strVersionFile = m_strInstall + "Website/DesktopApp/ServerSide/UpdateVersion.xml";
 		private static string m_strSuccess = "DalraTor MBA Prep Courseware updated successfully...";
 		private List<string> m_lstMessages;
 		private List<Process> m_lstProcesses;
@@ -150,7 +151,7 @@ namespace VelbeTia
 			XmlDocument xmlDoc = new XmlDocument();
 			xmlDoc.Load(m_strInstall + "Website/Content/misc/questions.xml");
 			Assert.AreEqual("312", Ids(xmlDoc.SelectNodes("/questions/question")));
-			xmlDoc.Load(m_strInstall + "Website/DesktopApp/ServerSide/UpdateVersion.xml");
+			xmlDoc.Load(m_strVersionFile);
 			Assert.AreEqual(bCode ? "1.2.14.15" : "1.2.0.14", xmlDoc.SelectSingleNode("/versiondetails/currentversion").InnerText);
 			Assert.AreEqual("1.2.14.15.3", Ids(xmlDoc.SelectNodes("/versiondetails/patches/patch")));
 			Assert.AreEqual(1, Directory.GetFiles(m_strInstall + "Website/DesktopApp/ServerSide").Length);
@@ -163,15 +164,14 @@ namespace VelbeTia
 		[Test]
 		public void UpdatesAThreePartInstalledVersion()
 		{
-			string strVersionFile = m_strInstall + "Website/DesktopApp/ServerSide/UpdateVersion.xml";
-			File.WriteAllText(strVersionFile, File.ReadAllText(strVersionFile).Replace("1.2.0.14", "1.2.0"));
+			File.WriteAllText(m_strVersionFile, File.ReadAllText(m_strVersionFile).Replace("1.2.0.14", "1.2.0"));
 			SetConfig("min_req_ver", "1.2.0");
 			Open(false, false);
 			Assert.AreEqual("Update Version: 1.2.0.15", Find("m_lblNewVersion").Text);
 			((Button)Find("m_btnUpdate")).PerformClick();
 			PumpUntil(delegate { return Find("m_btnCancel").Text == "Close"; });
 			XmlDocument xmlDoc = new XmlDocument();
-			xmlDoc.Load(strVersionFile);
+			xmlDoc.Load(m_strVersionFile);
 			Assert.AreEqual("1.2.0.15", xmlDoc.SelectSingleNode("/versiondetails/currentversion").InnerText);
 			CollectionAssert.IsEmpty(m_lstMessages);
 		}
@@ -186,14 +186,14 @@ namespace VelbeTia
 			Assert.IsTrue(m_oForm.IsDisposed);
 			CollectionAssert.AreEqual(new string[] { "DalraTor Updater: Failed: Failed To Install Patch" }, m_lstMessages);
 			Assert.IsFalse(File.Exists(m_strInstall + "ReleaseNotes.txt"));
-			StringAssert.Contains("1.2.0.14", File.ReadAllText(m_strInstall + "Website/DesktopApp/ServerSide/UpdateVersion.xml"));
+			StringAssert.Contains("1.2.0.14", File.ReadAllText(m_strVersionFile));
 		}
 
 		[Test]
 		public void CloseFollowsTheUpdateWhenTheTempFolderCannotBeDeleted()
 		{
 			// An immutable file stands for a locked one
-			string strLocked = Path.GetTempPath() + "DalraTorPatch/Locked.txt";
+			string strLocked = VelbeTia.WIN_TEMP_EXTRACT_LOCATION.Replace('\\', '/') + "Locked.txt";
 			Directory.CreateDirectory(Path.GetDirectoryName(strLocked));
 			File.WriteAllText(strLocked, "");
 			Run("chattr", "+i " + strLocked, m_strPatch);
