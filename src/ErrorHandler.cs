@@ -76,11 +76,11 @@ namespace VelbeTia
 		private static void ParseMessageXML(XmlDocument xmlMessages)
 		{
 			// No document
-			if ( !(xmlMessages != null) )
+			if ( xmlMessages == null )
 				return;
 
 			// Initialize the table
-			if ( !(m_tblMessages != null) )
+			if ( m_tblMessages == null )
 				m_tblMessages = new Hashtable();
 
 			// Get the errors

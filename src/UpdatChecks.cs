@@ -83,7 +83,7 @@ namespace VelbeTia
 			Version verInstalled = GetInstalledVersion();
 
 			// App isn't installed we can update
-			if ( (Version)null == verInstalled )
+			if ( verInstalled == null )
 				return false;
 
 			// Convert.ToInt32 throws on a non-numeric offer, and a Version built from only two or
@@ -248,7 +248,7 @@ namespace VelbeTia
 			Version verInstalled = GetInstalledVersion();
 
 			// App isn't installed we can update
-			if ( (Version)null == verInstalled )
+			if ( verInstalled == null )
 				return false;
 
 			if ( verInstalled >= verMinReq )
