@@ -130,7 +130,7 @@ namespace VelbeTia
 				XmlNode version = currentVersion[0];
 
 				string strVersion = version.InnerText;
-				Version verCurrent= new Version(version.InnerText);
+				Version verCurrent= new Version(strVersion);
 
 				if ( (verCurrent.Major == 1) && (verCurrent.Build == 0) )
 				{
@@ -147,8 +147,7 @@ namespace VelbeTia
 					}
 				}
 
-				Version verInstalled= new Version(strVersion);
-				return verInstalled;
+				return new Version(strVersion);
 			}
 
 			// We don't have a suitable installation

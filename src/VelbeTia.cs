@@ -16,7 +16,7 @@ namespace VelbeTia
 {
     public partial class VelbeTia : Form
     {
-        public static string TF_INSTALL_LOCATION = @Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\DalraTor\";
+        public static string TF_INSTALL_LOCATION = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\DalraTor\";
         /// <summary>
         /// These relative paths resolve against the current working directory, not the installer's
         /// own folder.
@@ -131,9 +131,7 @@ namespace VelbeTia
                m_bHasCodeUpdate = false; // mark the updates are not necessary coz the current code already have all changes
            }
 
-           UpdatChecks updatChecks = new UpdatChecks();
-           
-           Version oInstallVersion = updatChecks.GetInstalledVersion();
+           Version oInstallVersion = m_Checker.GetInstalledVersion();
 
            string strBuild = oInstallVersion.Major + "." + oInstallVersion.Minor + "." + oInstallVersion.Build + "." + m_strUpdateVersion;
            
@@ -188,8 +186,7 @@ namespace VelbeTia
                         Process DalraTorProcess = new Process();
                         FileInfo fileInfo = new FileInfo( TF_INSTALL_LOCATION + "DalraTor.exe");
 
-                        ProcessStartInfo DalraTorInfo;
-                        DalraTorInfo = new ProcessStartInfo();
+                        ProcessStartInfo DalraTorInfo = new ProcessStartInfo();
                     
                         DalraTorInfo.FileName = fileInfo.FullName;
                         DalraTorInfo.Arguments = "true";
@@ -473,20 +470,16 @@ namespace VelbeTia
             XmlNode oNode = xmlDoc.SelectSingleNode("/versiondetails" + "/" + "currentversion");
             string strBuildNumber = oNode.InnerText;
 
-            System.Version buildVersion = new Version(strBuildNumber);
+            Version buildVersion = new Version(strBuildNumber);
 
-            string strCurBuildVersion = strBuildNumber;
-
-            string[] BuildArray = strCurBuildVersion.Split('.');
+            string[] BuildArray = strBuildNumber.Split('.');
 
             if ((buildVersion.Major == 1) && (buildVersion.Build == 0) && (BuildArray.Length > 3))
             {
                 BuildArray[2] = BuildArray[3]; // Shift the right to left
             }
 
-            StringBuilder sb;
-
-            strCurBuildVersion = BuildArray[0] + "." + BuildArray[1] + "." + BuildArray[2] + "." + m_strUpdateVersion;
+            string strCurBuildVersion = BuildArray[0] + "." + BuildArray[1] + "." + BuildArray[2] + "." + m_strUpdateVersion;
 
             // currentversion is rewritten only for a code update, but a patch entry is added for
             // every run.
@@ -511,7 +504,7 @@ namespace VelbeTia
                 PatchNode = PatchhListNode[0];
             }
 
-            sb = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
 
             if (PatchNode != null)
             {
@@ -591,8 +584,8 @@ namespace VelbeTia
                         m_pbUpdate.Minimum = 0;
                         // The bar counts bytes, so the total must fit in an int (about 2 GB) for
                         // the cast to keep its value.
-                        m_pbUpdate.Maximum = (int)(m_uTotalBytes);
-                        m_pbUpdate.Value = (int)0;
+                        m_pbUpdate.Maximum = (int)m_uTotalBytes;
+                        m_pbUpdate.Value = 0;
                     }
                     break;
                 case (int)InstalltionState.Cleanup:
@@ -939,7 +932,7 @@ namespace VelbeTia
                 // On error the partial sum gathered so far is returned.
                 ErrorHandler.ShowErrorByID(ErrorHandler.TF_MSG_FAILED_TO_LOAD);
             }
-            return (size);
+            return size;
         }
 
         /// <summary>
