@@ -66,7 +66,7 @@ namespace VelbeTia
         /// order of the steps in InstallFilesThread.
         /// </summary>
         private enum InstalltionState  { Backup = 1, Extract, UpdateVersion, Copy, Cleanup, Exit };
-        private delegate void StartCopyingCallback(int value);
+        private delegate void ShowInstallProgressCallback(int value);
         private delegate void IncrementProgressCallback(UInt64 uSize);
         #endregion
         #region Constructor
@@ -530,7 +530,7 @@ namespace VelbeTia
         {
             if (this.InvokeRequired)
             {
-                StartCopyingCallback d = new StartCopyingCallback(ShowInstallProgress);
+                ShowInstallProgressCallback d = new ShowInstallProgressCallback(ShowInstallProgress);
                 this.Invoke(d, new object[] { value });
                 return;
             }
