@@ -8,11 +8,9 @@ namespace VelbeTia
 	internal class ErrorHandler
 	{
 		// DalraTor error(s) we need to address
+		// The IDs are looked up in the message table loaded from XML, so each must match an ID
+		// attribute in that file.
 		public static string TF_MSG_FILE_NOT_FOUND	= "err1";
-		/// <summary>
-		/// The IDs are looked up in the message table loaded from XML, so each must match an ID
-		/// attribute in that file.
-		/// </summary>
 		public static string TF_MSG_FAILED_TO_LOAD	= "err2";
 		public static string TF_MSG_NOENOUGH_SPACE	= "err3";
 		public static string TF_MSG_NOT_INSTALLED	= "err4";
