@@ -178,7 +178,7 @@ namespace VelbeTia
                     // On this screen the cancel button can only be pressed if updates installed..!!
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.Load(TF_UPDATES_CONFIG_LOCATION);
-                    XmlNode oNode = xmlDoc.SelectSingleNode("/configuration" + "/" + "updated");
+                    XmlNode oNode = xmlDoc.SelectSingleNode("/configuration/updated");
                     // Convert.ToBoolean accepts only "true" or "false", ignoring case. Any other
                     // text throws here.
                     if (Convert.ToBoolean(oNode.InnerText))
@@ -436,7 +436,7 @@ namespace VelbeTia
             {
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.Load(TF_UPDATES_CONFIG_LOCATION);
-                XmlNode oNode = xmlDoc.SelectSingleNode("/configuration" + "/" + "updated");
+                XmlNode oNode = xmlDoc.SelectSingleNode("/configuration/updated");
                 oNode.InnerXml = "<![CDATA[true]]>";
                 xmlDoc.Save(TF_UPDATES_CONFIG_LOCATION);
             }
@@ -467,7 +467,7 @@ namespace VelbeTia
             }
 
             XmlDocument xmlDoc = LoadXML(WIN_TEMP_EXTRACT_LOCATION + TF_VERSION_FILE_LOCATION + TF_VERSION_FILE_NAME);
-            XmlNode oNode = xmlDoc.SelectSingleNode("/versiondetails" + "/" + "currentversion");
+            XmlNode oNode = xmlDoc.SelectSingleNode("/versiondetails/currentversion");
             string strBuildNumber = oNode.InnerText;
 
             Version buildVersion = new Version(strBuildNumber);
@@ -489,7 +489,7 @@ namespace VelbeTia
             }
             
             // Add the Patch ID..
-            XmlNodeList PatchhListNode = xmlDoc.SelectNodes("/versiondetails" + "/" + "patches");
+            XmlNodeList PatchhListNode = xmlDoc.SelectNodes("/versiondetails/patches");
             XmlNode PatchNode = null;
             // Only the first patches element is used. It is created under the root element when
             // absent.
